@@ -1,6 +1,6 @@
 /*
- * Avalonia binding converters: EqualsConverter links a value to the converter parameter in both
- * directions, and NotNullConverter turns whether a value is present into a bool.
+ * Avalonia binding converter: EqualsConverter links a value to the converter parameter in both
+ * directions. NotNullConverter lives in NotNullConverter.cs.
  */
 using System.Globalization;
 using Avalonia.Data;
@@ -30,18 +30,5 @@ public sealed class EqualsConverter : IValueConverter
         if (t.IsEnum) return Enum.Parse(t, s, true);
         if (t == typeof(int)) return int.Parse(s, CultureInfo.InvariantCulture);
         return System.Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
-    }
-}
-
-public sealed class NotNullConverter : IValueConverter
-{
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-    {
-        return value != null;
-    }
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-    {
-        return BindingOperations.DoNothing;
     }
 }

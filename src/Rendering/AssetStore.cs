@@ -156,8 +156,8 @@ public sealed class AssetStore
         public const int MaxObjectSpan = 6;
         /// <summary>Sprite id per 32² cell (-1 = not part of an object).</summary>
         public int[] CellObject { get; } = new int[32 * 32];
-        /// <summary>members (cell coords), minX, minY, width, height.</summary>
-        public List<(List<(int c, int r)> cells, int minX, int minY, int w, int h)> Objects { get; } = new();
+        /// <summary>members (cell coords), anchor column and row (minX, minY), width, height.</summary>
+        public List<(List<(int c, int r)> Cells, int Col, int Row, int W, int H)> Objects { get; } = new();
         /// <summary>
         /// Every cell starts at -1, so only cells of accepted objects carry an id, and each id is
         /// that object's index in Objects.
@@ -373,14 +373,14 @@ public sealed class AssetStore
         if (Root == null) return list;
         string npc = Path.Combine(Root, "npc");
         if (!Directory.Exists(npc)) return list;
-        // Only files matching sprite*.png are listed, and their names become the Path used by
+        // Only files matching sprite*.png are listed, and their names become the Key used by
         // GetSprite.
         foreach (var f in Directory.GetFiles(npc, "sprite*.png"))
         {
             string name = Path.GetFileNameWithoutExtension(f); // sprite185
             // The label drops the 6-character prefix, so sprite185 is labelled 185; a bare sprite
             // keeps its whole name.
-            list.Add(new SpriteEntry(Path: name, Label: name.Length > 6 ? name[6..] : name, Group: "NPC"));
+            list.Add(new SpriteEntry(key: name, label: name.Length > 6 ? name[6..] : name, group: "NPC"));
         }
         // Sorting by NaturalKey puts 9 before 10 and 100.
         return list.OrderBy(e => NaturalKey(e.Label), StringComparer.Ordinal).ToList();
@@ -411,8 +411,8 @@ public sealed class AssetStore
                 // HashSet.Add returns false for a key already seen, so only the first file in
                 // shortest-name order is kept.
                 if (!seen.Add(key)) continue;
-                list.Add(new SpriteEntry(Path: "follow/" + name, Label: key, Group: "Walking",
-                    Preview: "follow/" + name));
+                list.Add(new SpriteEntry(Key: "follow/" + name, Label: key, Group: "Walking",
+                    Thumb: "follow/" + name));
             }
         }
         // Named statics
@@ -428,8 +428,8 @@ public sealed class AssetStore
                 string key = Normalize(num) + st;
                 if (seen.Contains(key)) continue;              // static Charizard = follow/006
                 seen.Add(key);
-                list.Add(new SpriteEntry(Path: "sprites/" + name, Label: key, Group: "Static",
-                    Preview: "sprites/" + name));
+                list.Add(new SpriteEntry(Key: "sprites/" + name, Label: key, Group: "Static",
+                    Thumb: "sprites/" + name));
             }
         }
         // The merged list is re-sorted, so walking and static entries interleave by number.
@@ -500,7 +500,3 @@ public sealed class AssetStore
         catch { return null; }
     }
 }
-
-/// <summary>What the sprite palette lists: either a named PNG (everything but tile sheets)
-/// or a numbered tile sheet.</summary>
-public sealed record SpriteEntry(string Path, string Label, string Group, string? Preview = null);
