@@ -64,7 +64,7 @@ public sealed class MapDocument
     public event EventHandler<MapChangedEventArgs>? Changed;
     public event EventHandler? HistoryChanged;
 
-    public void ReplaceMap(MapData map, string? filePath)
+    public void ReplaceMap(MapData map, string? filePath = null)
     {
         Map = map;
         FilePath = filePath;

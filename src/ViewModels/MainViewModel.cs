@@ -470,6 +470,7 @@ public sealed partial class MainViewModel : ObservableObject
     // --- Bindable state --------------------------------------------------------
 
     public bool HasClipboard => Clipboard != null;
+    public bool HasSelection => Selection != null;
     /// <summary>
     /// A zoom of 1.5625 shows as "156%".
     /// </summary>

@@ -15,8 +15,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using SelmeRex.ViewModels;
 using SelmeRex.Services;
-using SelmeRex.Formats;
-using SelmeRex.Windows;
 
 namespace SelmeRex.Views;
 
@@ -59,7 +57,7 @@ public partial class MainWindow : Window
         return await tcs.Task;
     }
 
-    private async Task<(int W, int H)?> AskMapSizeAsync(bool welcome)
+    private async Task<(int width, int height)?> AskMapSizeAsync(bool welcome)
     {
         var tcs = new TaskCompletionSource<(int, int)?>();
         var win = new Window

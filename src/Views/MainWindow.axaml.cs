@@ -63,6 +63,9 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        LayerList.ItemTemplate = NameItemTemplate;
+        LayerToggles.ItemTemplate = VisibilityToggleTemplate;
+        LayerToggles.ItemsPanel = HorizontalItemsPanel;
         _autosave = new DispatcherTimer { Interval = TimeSpan.FromMinutes(2) };
         // Vm is read when each tick fires rather than captured here, so the cast of DataContext
         // happens at tick time.
@@ -196,7 +199,7 @@ public partial class MainWindow : Window
         {
             // Cancelling the size dialog leaves the current document as it is; the welcome-open
             // flag is cleared before OnOpen runs, so it acts once.
-            var size = await AskMapSizeAsync(allowCancel: true);
+            var size = await AskMapSizeAsync(welcome: true);
             if (size is not null)
                 Vm.NewMap(size.Value.width, size.Value.height);
             else if (_openRequestedFromWelcome)
@@ -328,8 +331,8 @@ public partial class MainWindow : Window
     private async void OnNewMap(object? sender, RoutedEventArgs e)
     {
         if (!await ConfirmDiscardAsync()) return;
-        // Even with cancelling disallowed, a null result is still checked and ends the action.
-        var size = await AskMapSizeAsync(allowCancel: false);
+        // Cancel or closing the dialog gives null, which ends the action.
+        var size = await AskMapSizeAsync(welcome: false);
         if (size is null) return;
         Vm.NewMap(size.Value.width, size.Value.height);
         Vm.StatusText = $"New {size.Value.width}×{size.Value.height} map";
