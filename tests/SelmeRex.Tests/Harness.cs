@@ -109,7 +109,12 @@ public static class Harness
     /// <summary>Clicks the button whose content is label, as a user would.</summary>
     public static void Click(Window window, string label)
     {
-        Find<Button>(window, b => Equals(b.Content, label)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        // As Button.OnClick: the Click event, then the command unless a handler took the click.
+        var button = Find<Button>(window, b => Equals(b.Content, label));
+        var click = new RoutedEventArgs(Button.ClickEvent);
+        button.RaiseEvent(click);
+        if (!click.Handled && button.Command?.CanExecute(button.CommandParameter) == true)
+            button.Command.Execute(button.CommandParameter);
         Pump();
     }
 
