@@ -107,10 +107,11 @@ public static class Harness
         root.GetVisualDescendants().OfType<T>().First(match);
 
     /// <summary>Clicks the button whose content is label, as a user would.</summary>
-    public static void Click(Window window, string label)
+    public static void Click(Window window, string label) => Click(Find<Button>(window, b => Equals(b.Content, label)));
+
+    public static void Click(Button button)
     {
         // As Button.OnClick: the Click event, then the command unless a handler took the click.
-        var button = Find<Button>(window, b => Equals(b.Content, label));
         var click = new RoutedEventArgs(Button.ClickEvent);
         button.RaiseEvent(click);
         if (!click.Handled && button.Command?.CanExecute(button.CommandParameter) == true)
