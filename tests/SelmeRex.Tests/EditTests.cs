@@ -98,4 +98,26 @@ public class EditTests
         Assert.True(vm.IsWalkable(5, 4));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void Right_click_picks_the_top_visible_tile_and_erase_clears_only_the_current_layer()
+    {
+        var (window, vm) = Harness.Start();
+        var map = vm.Document.Map;
+        map.Set(0, 25, 25, Red);
+        map.Set(4, 25, 25, Blue);
+        vm.Layers[4].IsVisible = false;
+        Harness.ClickAt(window, Harness.MapPoint(window, vm, 0, 0), MouseButton.Right);
+        Assert.Equal((0, Red), (vm.CurrentLayer, vm.Stamp![0, 0]));
+
+        vm.Layers[4].IsVisible = true;
+        Harness.Key(window, PhysicalKey.Digit3);   // layer 2, empty here
+        Harness.ClickAt(window, Harness.MapPoint(window, vm, 0, 0), MouseButton.Right);
+        Assert.Equal(4, vm.CurrentLayer);
+        Harness.Key(window, PhysicalKey.E);
+        Harness.ClickAt(window, Harness.MapPoint(window, vm, 0, 0));
+        Assert.Equal((Red, TileId.Empty), (map.Get(0, 25, 25), map.Get(4, 25, 25)));
+        Assert.Equal("Undo Erase", vm.UndoText);
+        window.Close();
+    }
 }

@@ -32,4 +32,20 @@ public class StartTests
         Assert.Equal((50, 50), (vm.Document.Map.Width, vm.Document.Map.Height));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void A_folder_without_tiles_is_refused_and_keeps_the_chosen_assets_in_settings()
+    {
+        var (window, vm) = Harness.Start();
+        string good = vm.Settings.AssetsPath!;
+        vm.LoadAssets(Path.Combine(Harness.Temp, "no-tiles-here"));
+        Assert.False(vm.Assets.IsLoaded);
+        Assert.StartsWith("No assets folder found", vm.AssetsStatus);
+        Assert.Equal(good, Services.AppSettings.Load().AssetsPath);
+
+        vm.LoadAssets(good);
+        Assert.True(vm.Assets.IsLoaded);
+        Assert.Equal(["Sheet 1", "Collision"], vm.SheetItems.Select(s => s.Label));
+        window.Close();
+    }
 }
