@@ -119,11 +119,17 @@ public static class Harness
         Pump();
     }
 
-    /// <summary>Clicks the menu item whose header is label, anywhere in the window's menus.</summary>
+    /// <summary>Opens the menus down to the item whose header is label and clicks it with the mouse.</summary>
     public static void Menu(Window window, string label)
     {
-        var items = window.GetLogicalDescendantsOf<MenuItem>();
-        items.First(m => Equals(m.Header, label)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var item = window.GetLogicalDescendantsOf<MenuItem>().First(m => Equals(m.Header, label));
+        foreach (var parent in Avalonia.LogicalTree.LogicalExtensions.GetLogicalAncestors(item).OfType<MenuItem>().Reverse())
+            parent.Open();
+        Pump();
+        var root = TopLevel.GetTopLevel(item)!;
+        var p = At(item, root, item.Bounds.Width / 2, item.Bounds.Height / 2);
+        root.MouseDown(p, MouseButton.Left);
+        root.MouseUp(p, MouseButton.Left);
         Pump();
     }
 

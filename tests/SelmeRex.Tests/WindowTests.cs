@@ -95,6 +95,8 @@ public class WindowTests
         Assert.Equal(fitted / 1.25, vm.Zoom, 6);
         Harness.Key(window, PhysicalKey.G);
         Assert.False(vm.ShowGrid);
+        Harness.Menu(window, "NPCs");
+        Assert.False(vm.ShowNpcs);
 
         Harness.Key(window, PhysicalKey.F11);
         Assert.Equal(WindowState.FullScreen, window.WindowState);
