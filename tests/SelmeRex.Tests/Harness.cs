@@ -127,10 +127,7 @@ public static class Harness
             parent.Open();
         Pump();
         var root = TopLevel.GetTopLevel(item)!;
-        var p = At(item, root, item.Bounds.Width / 2, item.Bounds.Height / 2);
-        root.MouseDown(p, MouseButton.Left);
-        root.MouseUp(p, MouseButton.Left);
-        Pump();
+        ClickAt(root, At(item, root, item.Bounds.Width / 2, item.Bounds.Height / 2));
     }
 
     private static IEnumerable<T> GetLogicalDescendantsOf<T>(this Avalonia.LogicalTree.ILogical root) =>
@@ -151,10 +148,10 @@ public static class Harness
         return At(view, window, view.Bounds.Width / 2 + (dx + 0.5) * ts, view.Bounds.Height / 2 + (dy + 0.5) * ts);
     }
 
-    public static void ClickAt(Window window, Point p, MouseButton button = MouseButton.Left)
+    public static void ClickAt(TopLevel root, Point p, MouseButton button = MouseButton.Left)
     {
-        window.MouseDown(p, button);
-        window.MouseUp(p, button);
+        root.MouseDown(p, button);
+        root.MouseUp(p, button);
         Pump();
     }
 
