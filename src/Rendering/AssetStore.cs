@@ -59,10 +59,11 @@ public sealed class AssetStore
             _usedRows.Clear();
             _masks.Clear();
             _objects.Clear();
+            // Reset under the lock, before validating the new folder, so a background pass of the
+            // previous root stops before its next sheet and a rejected folder leaves IsLoaded false.
+            SheetCount = 0;
+            Root = null;
         }
-        // Reset before validating the new folder, so a rejected folder leaves IsLoaded false.
-        SheetCount = 0;
-        Root = null;
         if (string.IsNullOrEmpty(root) || !Directory.Exists(Path.Combine(root, "tiles")))
         {
             Reloaded?.Invoke(this, EventArgs.Empty);
@@ -280,6 +281,9 @@ public sealed class AssetStore
         _ = Task.Run(() =>
         {
             foreach (int s in sheets)
+            // Each sheet is measured under the lock, so TryLoad cannot dispose its bitmap or clear
+            // the caches until the row count is stored.
+            lock (_lock)
             {
                 // Root is compared by reference, not by text, so any later TryLoad that assigns a
                 // different string instance stops this pass.
@@ -295,7 +299,7 @@ public sealed class AssetStore
                 catch { /* corrupt sheet */ }
                 // A sheet that throws while being read records 32, the same value an unmeasured
                 // sheet reports.
-                lock (_lock) _usedRows[s] = rows;
+                _usedRows[s] = rows;
             }
             // Posted to the UI thread so listeners can resize the palette to the measured rows,
             // and skipped if another root has been loaded in the meantime.
