@@ -1207,12 +1207,13 @@ namespace SelmeRex.Views
         /// <summary>
         /// Each wheel notch zooms in by 1.25× or out by 1/1.25, within 0.125 to 8, scaling about
         /// the cursor so the point under it stays fixed. For example, zoom 1 → 1.25 at anchor (200,
-        /// 100) with origin (0, 0) gives origin (−50, −25), and the cursor stays over tile 6.
+        /// 100) with origin (0, 0) gives origin (−50, −25), and the cursor stays over tile 6. A
+        /// sideways scroll with no vertical part leaves the zoom alone.
         /// </summary>
         protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
         {
             base.OnPointerWheelChanged(e);
-            if (_vm is null) return;
+            if (_vm is null || e.Delta.Y == 0) return;
             var anchor = e.GetPosition(this);
             double factor = e.Delta.Y > 0 ? 1.25 : 1 / 1.25;
             double newZoom = Math.Clamp(_vm.Zoom * factor, 0.125, 8);

@@ -93,6 +93,12 @@ public class WindowTests
         Harness.Key(window, PhysicalKey.Minus, RawInputModifiers.Control);
         Harness.Key(window, PhysicalKey.Minus, RawInputModifiers.Control);
         Assert.Equal(fitted / 1.25, vm.Zoom, 6);
+        // The wheel zooms about the cursor; a sideways scroll leaves the zoom alone.
+        var mid = Harness.MapPoint(window, vm, 0, 0);
+        window.MouseWheel(mid, new Avalonia.Vector(1, 0));
+        Assert.Equal(fitted / 1.25, vm.Zoom, 6);
+        window.MouseWheel(mid, new Avalonia.Vector(0, 1));
+        Assert.Equal(fitted, vm.Zoom, 6);
         Harness.Key(window, PhysicalKey.G);
         Assert.False(vm.ShowGrid);
         Harness.Menu(window, "NPCs");
