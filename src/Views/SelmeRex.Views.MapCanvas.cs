@@ -754,7 +754,7 @@ namespace SelmeRex.Views
                     // tile size, kept between 9 and 13.
                     if (st.dwell <= 0) continue;
                     var c = Center(st.x, st.y);
-                    var txt = new FormattedText($"⏱ {st.dwell:0.##}s",
+                    var txt = new FormattedText("⏱ " + st.dwell.ToString("0.##", CultureInfo.InvariantCulture) + "s",
                         System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
                         Typeface.Default, Math.Clamp(ts * 0.35, 9, 13), Brushes.Black);
                     var pill = new Rect(c.X - txt.Width / 2 - 4, c.Y - ts * 0.5 - txt.Height - 4,
