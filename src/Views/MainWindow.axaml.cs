@@ -620,11 +620,14 @@ public partial class MainWindow : Window
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Save map",
-            SuggestedFileName = Vm.Document.Map.Name + ".promap",
+            SuggestedFileName = (string.IsNullOrWhiteSpace(Vm.Document.Map.Name) ? "map" : Vm.Document.Map.Name) + ".promap",
             DefaultExtension = ".promap".TrimStart('.'),
             FileTypeChoices = new[] { MapFileType }
         });
         string? chosen = file?.TryGetLocalPath();
+        // As in Save As, the extension is appended only when missing.
+        if (chosen is not null && !chosen.EndsWith(".promap", StringComparison.OrdinalIgnoreCase))
+            chosen += ".promap";
         return chosen is not null && await SaveToAsync(chosen);
     }
 
