@@ -182,7 +182,11 @@ namespace SelmeRex.Views
             RenderOptions.SetBitmapInterpolationMode(this, Avalonia.Media.Imaging.BitmapInterpolationMode.None);
             DataContextChanged += (_, _) => Attach(DataContext as MainViewModel);
             ApplyTheme();
-            Services.ThemeService.Instance.Changed += (_, _) => { ApplyTheme(); InvalidateVisual(); };
+            // Theme changes are followed only while the canvas is shown, so the singleton does not
+            // keep a removed canvas alive; a canvas shown again picks up the current theme.
+            EventHandler onTheme = (_, _) => { ApplyTheme(); InvalidateVisual(); };
+            AttachedToVisualTree += (_, _) => { ApplyTheme(); Services.ThemeService.Instance.Changed += onTheme; };
+            DetachedFromVisualTree += (_, _) => Services.ThemeService.Instance.Changed -= onTheme;
         }
 
         /// <summary>

@@ -55,7 +55,10 @@ public sealed class TilePalette : Control
         ClipToBounds = true;
         RenderOptions.SetBitmapInterpolationMode(this, BitmapInterpolationMode.None);
         DataContextChanged += (_, _) => Attach(DataContext as MainViewModel);
-        ThemeService.Instance.Changed += (_, _) => InvalidateVisual();
+        // Followed only while shown, so the singleton does not keep a removed palette alive.
+        EventHandler onTheme = (_, _) => InvalidateVisual();
+        AttachedToVisualTree += (_, _) => ThemeService.Instance.Changed += onTheme;
+        DetachedFromVisualTree += (_, _) => ThemeService.Instance.Changed -= onTheme;
         // The items are built each time the menu opens, for what was right-clicked.
         ContextMenu = new ContextMenu();
         ContextMenu.Opening += OnMenuOpening;
