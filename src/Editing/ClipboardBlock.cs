@@ -14,9 +14,9 @@ public sealed class ClipboardBlock
     {
         Width = width;
         Height = height;
-        Layers = new int[8][];
+        Layers = new int[MapData.LayerCount][];
         // Every array starts at -1, so any cell that is never written reads as empty.
-        for (int l = 0; l < 8; l++)
+        for (int l = 0; l < MapData.LayerCount; l++)
         {
             Layers[l] = new int[width * height];
             System.Array.Fill(Layers[l], TileId.Empty);

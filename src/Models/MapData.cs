@@ -51,7 +51,7 @@ public sealed class MapData
         {
             Layers[i] = new int[Width * Height];
             // New cells start empty (-1) on every layer, collision included.
-            Array.Fill(Layers[i], -1);
+            Array.Fill(Layers[i], TileId.Empty);
         }
     }
 
@@ -60,7 +60,7 @@ public sealed class MapData
     /// <summary>
     /// Only x and y are range-checked; layer must be 0–7.
     /// </summary>
-    public int Get(int layer, int x, int y) => InBounds(x, y) ? Layers[layer][y * Width + x] : -1;
+    public int Get(int layer, int x, int y) => InBounds(x, y) ? Layers[layer][y * Width + x] : TileId.Empty;
 
     public void Set(int layer, int x, int y, int id)
     {

@@ -100,10 +100,10 @@ public static class MapIO
             // three rows, rows is 2: layers 0 and 1 are filled and the third row goes to layer 7.
             // With ten rows, rows 7 and 8 are dropped. A single row gives rows 0, so only layer 7
             // is filled.
-            int rows = System.Math.Min(count - 1, 7);
+            int rows = System.Math.Min(count - 1, MapData.TileLayerCount);
             for (int i = 0; i < rows; i++)
                 Decode(dto.Layers[i], map.Layers[i]);
-            Decode(dto.Layers[count - 1], map.Layers[7]);
+            Decode(dto.Layers[count - 1], map.Layers[MapData.CollisionLayer]);
         }
         return map;
     }

@@ -156,7 +156,7 @@ public sealed class AssetStore
         public const int MaxObjectTiles = 30;
         public const int MaxObjectSpan = 6;
         /// <summary>Sprite id per 32² cell (-1 = not part of an object).</summary>
-        public int[] CellObject { get; } = new int[32 * 32];
+        public int[] CellObject { get; } = new int[TileId.TilesPerSheet];
         /// <summary>members (cell coords), anchor column and row (minX, minY), width, height.</summary>
         public List<(List<(int c, int r)> Cells, int Col, int Row, int W, int H)> Objects { get; } = new();
         /// <summary>
@@ -176,8 +176,8 @@ public sealed class AssetStore
         bool[] m;
         // A missing sheet, or a failure while reading its pixels, yields an all-false mask that is
         // cached like a real one.
-        try { m = bmp == null ? new bool[32 * 32] : ComputeMask(bmp); }
-        catch { m = new bool[32 * 32]; }
+        try { m = bmp == null ? new bool[TileId.TilesPerSheet] : ComputeMask(bmp); }
+        catch { m = new bool[TileId.TilesPerSheet]; }
         lock (_lock) _masks[sheet] = m;
         return m;
     }
@@ -187,17 +187,17 @@ public sealed class AssetStore
         int pw = bmp.PixelSize.Width, ph = bmp.PixelSize.Height;
         // Reads 4 bytes per pixel and treats byte 3 of each pixel as alpha.
         int stride = pw * 4, size = stride * ph;
-        var mask = new bool[32 * 32];
+        var mask = new bool[TileId.TilesPerSheet];
         var buf = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
         try
         {
             bmp.CopyPixels(new Avalonia.PixelRect(0, 0, pw, ph), buf, size, stride);
             var p = new byte[size];
             System.Runtime.InteropServices.Marshal.Copy(buf, p, 0, size);
-            const int T = 32;
+            const int T = TileId.TileSize;
             // Only whole 32 px tiles within the first 32 columns and rows are tested; a 500 px
             // wide sheet gives tw = 15, and its last 20 px are ignored.
-            int tw = Math.Min(32, pw / T), th = Math.Min(32, ph / T);
+            int tw = Math.Min(TileId.SheetColumns, pw / T), th = Math.Min(TileId.SheetColumns, ph / T);
             for (int tr = 0; tr < th; tr++)
                 for (int tc = 0; tc < tw; tc++)
                 {
@@ -211,7 +211,7 @@ public sealed class AssetStore
                         for (int x = 0; x < T; x++, o += 4)
                             if (p[o] > 16) { any = true; break; }
                     }
-                    mask[tr * 32 + tc] = any;
+                    mask[tr * TileId.SheetColumns + tc] = any;
                 }
         }
         finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(buf); }
@@ -226,7 +226,7 @@ public sealed class AssetStore
         lock (_lock) if (_objects.TryGetValue(sheet, out var cached)) return cached;
         var mask = GetTileMask(sheet);
         var result = new SheetObjects();
-        const int N = 32;
+        const int N = TileId.SheetColumns;
         var seen = new bool[N * N];
         var stack = new Stack<int>();
         (int dx, int dy)[] steps = { (1, 0), (-1, 0), (0, 1), (0, -1) };
@@ -317,8 +317,8 @@ public sealed class AssetStore
         // the lowest with art, the result is 10, and an empty sheet still reports 1.
         var m = ComputeMask(bmp);
         for (int tr = 31; tr >= 0; tr--)
-            for (int tc = 0; tc < 32; tc++)
-                if (m[tr * 32 + tc]) return tr + 1; // 32 tall = exactly one 1024-slot sheet
+            for (int tc = 0; tc < TileId.SheetColumns; tc++)
+                if (m[tr * TileId.SheetColumns + tc]) return tr + 1; // 32 tall = exactly one 1024-slot sheet
         return 1;
     }
 

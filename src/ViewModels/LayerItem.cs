@@ -4,6 +4,7 @@
  * generated properties.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
+using SelmeRex.Models;
 
 namespace SelmeRex.ViewModels;
 
@@ -21,7 +22,7 @@ public sealed partial class LayerItem : ObservableObject
     /// <summary>Number-key shortcut: the 1-based index.</summary>
     public string Hotkey => (Index + 1).ToString();
     /// <summary>Short label for the layers tab: the 1-based index or "Collision".</summary>
-    public string ShortName => Index == 7 ? "Collision" : (Index + 1).ToString();
+    public string ShortName => Index == MapData.CollisionLayer ? "Collision" : (Index + 1).ToString();
     /// <summary>
     /// Layers start visible.
     /// </summary>

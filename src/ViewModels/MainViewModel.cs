@@ -154,7 +154,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         // One LayerItem per map layer index 0–7; a property change on any of them raises
         // LayersChanged.
-        Layers = new ObservableCollection<LayerItem>(Enumerable.Range(0, 8).Select(i => new LayerItem(i, MapData.LayerNames[i])));
+        Layers = new ObservableCollection<LayerItem>(Enumerable.Range(0, MapData.LayerCount).Select(i => new LayerItem(i, MapData.LayerNames[i])));
         foreach (var layer in Layers)
             layer.PropertyChanged += (_, _) => LayersChanged?.Invoke(this, EventArgs.Empty);
         Layers[0].IsCurrent = true;
@@ -234,13 +234,13 @@ public sealed partial class MainViewModel : ObservableObject
         if (!map.InBounds(x, y)) return false;
         // Only layer 7 is read here, and only sheet 0 indices 1 and 5 block; any other collision
         // tile leaves the spot walkable.
-        int collision = map.Get(7, x, y);
-        if (!TileId.IsEmpty(collision) && TileId.Sheet(collision) == 0 && (TileId.Index(collision) == 1 || TileId.Index(collision) == 5))
+        int collision = map.Get(MapData.CollisionLayer, x, y);
+        if (!TileId.IsEmpty(collision) && TileId.Sheet(collision) == TileId.CollisionSheet && (TileId.Index(collision) == 1 || TileId.Index(collision) == 5))
             return false;
         // Skipped when nothing is tagged as blocking; otherwise a blocking tile on any of layers
         // 0–6 blocks the spot.
         if (TileTags.HasBlockingTags)
-            for (int l = 0; l < 7; l++)
+            for (int l = 0; l < MapData.TileLayerCount; l++)
                 if (TileTags.Blocks(map.Get(l, x, y))) return false;
         return true;
     }
@@ -550,12 +550,12 @@ public sealed partial class MainViewModel : ObservableObject
             SelectedLayerItem = Layers[value];
         // Recorded before the sheet switch, so the collision layer is never remembered as the last
         // tile layer.
-        if (value != 7)
+        if (value != MapData.CollisionLayer)
             _lastTileLayer = value;
         // The collision layer stamps collision tiles; tile layers stamp assets.
-        if (value == 7 && CurrentSheet != 0)
-            CurrentSheet = 0;
-        else if (value != 7 && CurrentSheet == 0)
+        if (value == MapData.CollisionLayer && CurrentSheet != TileId.CollisionSheet)
+            CurrentSheet = TileId.CollisionSheet;
+        else if (value != MapData.CollisionLayer && CurrentSheet == TileId.CollisionSheet)
             CurrentSheet = Math.Max(1, _lastTileSheet);
     }
 
@@ -577,7 +577,7 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnCurrentSheetChanged(int value)
     {
         // Recorded before the layer switch below, so returning from collision picks this sheet.
-        if (value != 0) _lastTileSheet = value;
+        if (value != TileId.CollisionSheet) _lastTileSheet = value;
         var item = SheetItems.FirstOrDefault(s => s.Sheet == value);
         if (item != null && item != SelectedSheetItem)
             SelectedSheetItem = item;
@@ -585,9 +585,9 @@ public sealed partial class MainViewModel : ObservableObject
         // stamp.
         if (Stamp != null && Stamp.Sheet != value)
             Stamp = null;
-        if (value == 0 && CurrentLayer != 7)
-            CurrentLayer = 7;
-        else if (value != 0 && CurrentLayer == 7)
+        if (value == TileId.CollisionSheet && CurrentLayer != MapData.CollisionLayer)
+            CurrentLayer = MapData.CollisionLayer;
+        else if (value != TileId.CollisionSheet && CurrentLayer == MapData.CollisionLayer)
             CurrentLayer = _lastTileLayer;
     }
 
@@ -665,7 +665,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Sheet 2, Sheet 3, then Collision for sheet 0.
         var items = new ObservableCollection<SheetItem>();
         for (int i = 1; i <= Assets.SheetCount; i++) items.Add(new SheetItem(i, $"Sheet {i}"));
-        items.Add(new SheetItem(0, "Collision"));
+        items.Add(new SheetItem(TileId.CollisionSheet, "Collision"));
         SheetItems = items;
         // Keeps the current sheet when it is still listed, otherwise selects the first entry,
         // which then sets CurrentSheet through its handler.
@@ -881,7 +881,7 @@ public sealed partial class MainViewModel : ObservableObject
             index = i;
         else if (value is not null && int.TryParse(value.ToString(), out int parsed))
             index = parsed;
-        return index >= 0 && index < 8;
+        return index >= 0 && index < MapData.LayerCount;
     }
 
     [RelayCommand]
@@ -986,17 +986,17 @@ public sealed partial class MainViewModel : ObservableObject
         var paint = new PaintCommand("Generate collision");
         // Sheet 0 index 1 is one of the two collision ids that IsWalkableTerrain treats as
         // blocking.
-        int solid = TileId.Make(0, 1);
+        int solid = TileId.Make(TileId.CollisionSheet, 1);
         for (int y = 0; y < map.Height; y++)
             for (int x = 0; x < map.Width; x++)
             {
-                if (!TileId.IsEmpty(map.Get(7, x, y))) continue; // already marked
+                if (!TileId.IsEmpty(map.Get(MapData.CollisionLayer, x, y))) continue; // already marked
                 bool blocked = false;
                 // Layers 0–6 are checked, and the loop stops at the first blocking tile.
-                for (int l = 0; l < 7 && !blocked; l++)
+                for (int l = 0; l < MapData.TileLayerCount && !blocked; l++)
                     blocked = TileTags.Blocks(map.Get(l, x, y));
                 if (blocked)
-                    paint.Apply(map, 7, x, y, solid);
+                    paint.Apply(map, MapData.CollisionLayer, x, y, solid);
             }
         if (paint.IsEmpty)
         {
@@ -1032,7 +1032,7 @@ public sealed partial class MainViewModel : ObservableObject
         var block = new ClipboardBlock(sel.Width, sel.Height);
         // All 8 layers are stored row-major: tile (x, y) of the block sits at index y × width + x,
         // so (1, 2) in a 3-wide block is index 7.
-        for (int l = 0; l < 8; l++)
+        for (int l = 0; l < MapData.LayerCount; l++)
             for (int y = 0; y < sel.Height; y++)
                 for (int x = 0; x < sel.Width; x++)
                     block.Layers[l][y * sel.Width + x] = map.Get(l, sel.X + x, sel.Y + y);
@@ -1058,7 +1058,7 @@ public sealed partial class MainViewModel : ObservableObject
         // layer.
         if (Clipboard == null) return;
         var paint = new PaintCommand("Paste");
-        for (int l = 0; l < 8; l++)
+        for (int l = 0; l < MapData.LayerCount; l++)
             for (int by = 0; by < Clipboard.Height; by++)
                 for (int bx = 0; bx < Clipboard.Width; bx++)
                 {
@@ -1082,7 +1082,7 @@ public sealed partial class MainViewModel : ObservableObject
         var paint = new PaintCommand("Clear");
         for (int y = sel.Y; y < sel.Bottom; y++)
             for (int x = sel.X; x < sel.Right; x++)
-                paint.Apply(Document.Map, CurrentLayer, x, y, -1);
+                paint.Apply(Document.Map, CurrentLayer, x, y, TileId.Empty);
         if (!paint.IsEmpty)
         {
             paint.Undo(Document.Map);
@@ -1145,7 +1145,7 @@ public sealed partial class MainViewModel : ObservableObject
         int w = Stamp?.Width ?? 1, h = Stamp?.Height ?? 1;
         for (int dy = 0; dy < h; dy++)
             for (int dx = 0; dx < w; dx++)
-                Document.StrokeSet(CurrentLayer, x + dx, y + dy, -1);
+                Document.StrokeSet(CurrentLayer, x + dx, y + dy, TileId.Empty);
     }
 
     public void FillAt(int x, int y)
@@ -1205,7 +1205,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (!map.InBounds(x, y)) return;
         int id = map.Get(CurrentLayer, x, y);
         if (TileId.IsEmpty(id))
-            for (int l = 7; l >= 0; l--)
+            for (int l = MapData.LayerCount - 1; l >= 0; l--)
                 if (Layers[l].IsVisible && !TileId.IsEmpty(map.Get(l, x, y)))
                 {
                     id = map.Get(l, x, y);

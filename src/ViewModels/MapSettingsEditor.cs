@@ -15,7 +15,7 @@ public sealed partial class MapSettingsEditor : ObservableObject
     /// Array position is the layer index, so "Layer 4" is index 3.
     /// </summary>
     public string[] AboveLayerOptions { get; } =
-        Enumerable.Range(1, 7).Select(i => $"Layer {i}").ToArray();
+        Enumerable.Range(1, MapData.TileLayerCount).Select(i => $"Layer {i}").ToArray();
 
     [ObservableProperty] private string _name = "";
     [ObservableProperty] private string _weather = "";

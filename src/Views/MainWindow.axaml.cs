@@ -142,7 +142,7 @@ public partial class MainWindow : Window
         // one 32 px tile scaled by zoom; e.g. anchor X 700, zoom 2, width 220 in an 800-wide view
         // gives 700 − 12 − 64 − 220 = 404, clamped at 0.
         if (left + pw > MapView.Bounds.Width)
-            left = Math.Max(0, a.X - 12 - (32 * Vm.Zoom) - pw);
+            left = Math.Max(0, a.X - 12 - (TileId.TileSize * Vm.Zoom) - pw);
         // On bottom overflow the prompt is pinned to the bottom edge; e.g. view height 600 and
         // prompt height 170 give top 430.
         if (top + ph > MapView.Bounds.Height)
@@ -409,8 +409,8 @@ public partial class MainWindow : Window
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Save map",
-            SuggestedFileName = baseName + ".promap",
-            DefaultExtension = ".promap".TrimStart('.'),
+            SuggestedFileName = baseName + MapIO.Extension,
+            DefaultExtension = MapIO.Extension.TrimStart('.'),
             FileTypeChoices = new[] { MapFileType },
             SuggestedStartLocation = await StartFolderAsync()
         });
@@ -418,8 +418,8 @@ public partial class MainWindow : Window
         if (path is null) return;
         // The extension is appended only when missing, compared case-insensitively, so
         // "Town.PROMAP" is kept as is.
-        if (!path.EndsWith(".promap", StringComparison.OrdinalIgnoreCase))
-            path += ".promap";
+        if (!path.EndsWith(MapIO.Extension, StringComparison.OrdinalIgnoreCase))
+            path += MapIO.Extension;
         await SaveToAsync(path);
     }
 
@@ -460,12 +460,12 @@ public partial class MainWindow : Window
 
         try
         {
-            const int px = 32;
+            const int px = TileId.TileSize;
             using var target = new RenderTargetBitmap(new PixelSize(map.Width * px, map.Height * px), new Avalonia.Vector(96, 96));
             using (var ctx = target.CreateDrawingContext())
             {
                 // Visible layers are composited in their own order, layer 0 at the back.
-                for (int l = 0; l < 8; l++)
+                for (int l = 0; l < MapData.LayerCount; l++)
                 {
                     // Only visible layers among indices 0 to 7 are drawn; empty tiles and tiles
                     // whose sheet is not loaded are skipped and stay transparent.
@@ -620,14 +620,14 @@ public partial class MainWindow : Window
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Save map",
-            SuggestedFileName = (string.IsNullOrWhiteSpace(Vm.Document.Map.Name) ? "map" : Vm.Document.Map.Name) + ".promap",
-            DefaultExtension = ".promap".TrimStart('.'),
+            SuggestedFileName = (string.IsNullOrWhiteSpace(Vm.Document.Map.Name) ? "map" : Vm.Document.Map.Name) + MapIO.Extension,
+            DefaultExtension = MapIO.Extension.TrimStart('.'),
             FileTypeChoices = new[] { MapFileType }
         });
         string? chosen = file?.TryGetLocalPath();
         // As in Save As, the extension is appended only when missing.
-        if (chosen is not null && !chosen.EndsWith(".promap", StringComparison.OrdinalIgnoreCase))
-            chosen += ".promap";
+        if (chosen is not null && !chosen.EndsWith(MapIO.Extension, StringComparison.OrdinalIgnoreCase))
+            chosen += MapIO.Extension;
         return chosen is not null && await SaveToAsync(chosen);
     }
 

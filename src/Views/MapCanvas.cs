@@ -86,7 +86,7 @@ namespace SelmeRex.Views
         /// square) whatever the zoom, then scaled when drawn.
         /// </summary>
         private const int ChunkTiles = 16;
-        private const int ChunkPx    = ChunkTiles * 32;
+        private const int ChunkPx    = ChunkTiles * TileId.TileSize;
         /// <summary>
         /// Once the cache holds more entries than this, `EvictChunks` trims it down.
         /// </summary>
@@ -264,11 +264,11 @@ namespace SelmeRex.Views
             if (_vm is null) return;
             var map = _vm.Document.Map;
             double w = Math.Max(1, Bounds.Width), h = Math.Max(1, Bounds.Height);
-            double z = Math.Clamp(Math.Min(w / (map.Width * 32 + 64), h / (map.Height * 32 + 64)), 0.125, 1);
+            double z = Math.Clamp(Math.Min(w / (map.Width * TileId.TileSize + 64), h / (map.Height * TileId.TileSize + 64)), 0.125, 1);
             // The wheel flag makes the property handler skip its centre rescale, because the
             // origin is set directly just below.
             _zoomFromWheel = true; _vm.Zoom = z; _zoomFromWheel = false; _appliedZoom = z;
-            double ts = 32 * z;
+            double ts = TileId.TileSize * z;
             _origin = new Point((w - map.Width * ts) / 2, (h - map.Height * ts) / 2);
             InvalidateVisual();
         }
@@ -355,7 +355,7 @@ namespace SelmeRex.Views
         /// Tile size on screen: 32 pixels times the view model's zoom, or 32 when nothing is
         /// attached.
         /// </summary>
-        private double TileSizePx => 32.0 * (_vm?.Zoom ?? 1);
+        private double TileSizePx => TileId.TileSize * (_vm?.Zoom ?? 1);
 
         /// <summary>
         /// Floor rather than truncation, so points left of or above the map give negative tiles
@@ -418,12 +418,12 @@ namespace SelmeRex.Views
             {
                 // Layers draw from 0 upward, so higher layers cover lower ones; hidden layers are
                 // skipped.
-                for (int layer = 0; layer < 8; layer++)
+                for (int layer = 0; layer < MapData.LayerCount; layer++)
                 {
                     if (!_vm.Layers[layer].IsVisible) continue;
                     // Layer 7 is drawn at 85% opacity; for other layers a null pushed state makes
                     // the `using` do nothing.
-                    using var oc = layer == 7 ? ctx.PushOpacity(0.85) : (DrawingContext.PushedState?)null;
+                    using var oc = layer == MapData.CollisionLayer ? ctx.PushOpacity(0.85) : (DrawingContext.PushedState?)null;
                     for (int cy = cy0; cy <= cy1; cy++)
                     for (int cx = cx0; cx <= cx1; cx++)
                     {
@@ -831,7 +831,7 @@ namespace SelmeRex.Views
         private void DrawBlockPreview(DrawingContext ctx, ClipboardBlock block, int x, int y)
         {
             if (_vm is null) return;
-            for (int l = 0; l < 8; l++)
+            for (int l = 0; l < MapData.LayerCount; l++)
                 for (int j = 0; j < block.Height; j++)
                     for (int i = 0; i < block.Width; i++)
                     {
@@ -849,7 +849,7 @@ namespace SelmeRex.Views
         {
             if (TileId.IsEmpty(id)) return;
             if (sheet is null) { ctx.FillRectangle(MissingBrush, dest); return; }
-            var src = new Rect(TileId.Col(id) * 32, TileId.Row(id) * 32, 32, 32);
+            var src = new Rect(TileId.Col(id) * TileId.TileSize, TileId.Row(id) * TileId.TileSize, TileId.TileSize, TileId.TileSize);
             ctx.DrawImage(sheet, src, dest);
         }
 
@@ -888,7 +888,7 @@ namespace SelmeRex.Views
                     {
                         int id = map.Get(layer, ox + i, oy + j);
                         if (TileId.IsEmpty(id)) continue;
-                        var dest = new Rect(i * 32, j * 32, 32, 32);
+                        var dest = new Rect(i * TileId.TileSize, j * TileId.TileSize, TileId.TileSize, TileId.TileSize);
                         DrawTile(rtc, _vm.Assets.GetSheet(TileId.Sheet(id)), id, dest);
                     }
             }

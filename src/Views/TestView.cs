@@ -381,7 +381,7 @@ public sealed class TestView : Control
         var map = _vm.Document.Map;
         var assets = _vm.Assets;
         // Screen size of one tile: 32-pixel sheet cells drawn at twice their size.
-        double ts = 64;
+        double ts = TileId.TileSize * Zoom;
 
         // Places the center of the player's tile at the control's center. Example: width 960 and
         // _px 10 give origin.X = 480 - 10.5 × 64 = -192, so the first column is floor(192 / 64) -
@@ -413,14 +413,14 @@ public sealed class TestView : Control
                 var dst = TileRect(tx, ty);
                 // A missing sheet shows as a magenta square instead of leaving a hole.
                 if (bmp is null) { ctx.FillRectangle(MissingBrush, dst); continue; }
-                var src = new Rect(TileId.Col(gid) * 32, TileId.Row(gid) * 32, 32, 32);
+                var src = new Rect(TileId.Col(gid) * TileId.TileSize, TileId.Row(gid) * TileId.TileSize, TileId.TileSize, TileId.TileSize);
                 ctx.DrawImage(bmp, src, dst);
             }
         }
 
         // Layers 0 to below - 1 draw under the actors, layers below to 6 draw over them, and layer
         // 7 is the collision overlay.
-        int below = System.Math.Clamp(map.PlayerLayer, 0, 7);
+        int below = System.Math.Clamp(map.PlayerLayer, 0, MapData.TileLayerCount);
 
         // Ground layers below the player's layer.
         for (int l = 0; l < below; l++) DrawLayer(l);
@@ -474,13 +474,13 @@ public sealed class TestView : Control
         }
 
         // Player-layer tiles and everything above draw over the player.
-        for (int l = below; l < 7; l++) DrawLayer(l);
+        for (int l = below; l < MapData.TileLayerCount; l++) DrawLayer(l);
 
         // Show-collision preview (RMXP's debug tint): collision shading over
         // the map, toggled with C.
         if (_showCollision)
             using (ctx.PushOpacity(0.6))
-                DrawLayer(7);
+                DrawLayer(MapData.CollisionLayer);
 
         // Test HUD: position readout and controls, top-left overlay.
         var hud = new FormattedText(
