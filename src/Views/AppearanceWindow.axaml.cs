@@ -31,8 +31,8 @@ public partial class AppearanceWindow : Window
         var theme = ThemeService.Instance;
 
         // Split each group into two columns so the window isn't one giant list.
-        var interfaceSpecs = ThemeService.Specs.Where(s => s.Group == "Interface").ToList();
-        var mapSpecs = ThemeService.Specs.Where(s => s.Group == "Map").ToList();
+        var interfaceSpecs = ThemeService.Specs.Where(s => s.Group == ThemeService.Interface).ToList();
+        var mapSpecs = ThemeService.Specs.Where(s => s.Group == ThemeService.Map).ToList();
 
         // (Count + 1) / 2 puts the extra item on the left. For example, 7 specs give 4 left and 3
         // right, and 0 specs give two empty lists.
