@@ -61,7 +61,7 @@ public static class MapIO
             CanMount = map.CanMount,
             Encounters = map.Encounters,
             PlayerLayer = map.PlayerLayer,
-            Layers = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(map.Layers, Encode)),
+            Layers = map.Layers.Select(Encode).ToArray(),
             Npcs = map.Npcs,
             Links = map.Links
         };

@@ -115,7 +115,7 @@ public sealed partial class MainViewModel : ObservableObject
     public static readonly string[] SheetRowOrderNames =
         ["Auto", "Back, Right, Front, Left", "Front, Left, Right, Back", "Back, Left, Front, Right", "Front, Left, Back, Right"];
 
-    public SelmeRex.Services.AppSettings Settings { get; }
+    public AppSettings Settings { get; }
     public AssetStore Assets { get; }
     public MapDocument Document { get; }
     public ObservableCollection<LayerItem> Layers { get; }
@@ -145,7 +145,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public MainViewModel()
     {
-        Settings = Services.AppSettings.Load();
+        Settings = AppSettings.Load();
         Assets = new AssetStore();
         // Starts with a blank 50×50 map until a file is opened.
         Document = new MapDocument(new MapData(50, 50));
@@ -591,7 +591,7 @@ public sealed partial class MainViewModel : ObservableObject
             CurrentLayer = _lastTileLayer;
     }
 
-    partial void OnSelectionChanged(TileRect? value) => OnPropertyChanged("HasSelection");
+    partial void OnSelectionChanged(TileRect? value) => OnPropertyChanged(nameof(HasSelection));
 
     partial void OnClipboardChanged(ClipboardBlock? value) => OnPropertyChanged(nameof(HasClipboard));
 
@@ -690,8 +690,8 @@ public sealed partial class MainViewModel : ObservableObject
         if (e.IsEverything)
         {
             MapSettings.Load(Document.Map);
-            if (Selection is var sel && sel != null)
-                Selection = sel.Value.Clamp(Document.Map.Width, Document.Map.Height);
+            if (Selection is { } sel)
+                Selection = sel.Clamp(Document.Map.Width, Document.Map.Height);
         }
         // An undo or redo can remove the selected NPC or link, so their panels are cleared once
         // the target is no longer on the map.

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         ThemeService.Instance.StyleWindow(win);
         win.Icon = Icon;
         var panel = new StackPanel { Margin = new Thickness(20), Spacing = 16 };
-        panel.Children.Add(new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        panel.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         for (int i = 0; i < buttons.Length; i++)
         {
@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         win.Icon = Icon;
         var wBox = new TextBox { Text = "50", Width = 80 };
         var hBox = new TextBox { Text = "50", Width = 80 };
-        var error = new TextBlock { Foreground = Brushes.OrangeRed, IsVisible = false, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        var error = new TextBlock { Foreground = Brushes.OrangeRed, IsVisible = false, TextWrapping = TextWrapping.Wrap };
         var sizes = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         sizes.Children.Add(new TextBlock { Text = "Width", VerticalAlignment = VerticalAlignment.Center });
         sizes.Children.Add(wBox);
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
         actions.Children.Add(cancel);
         actions.Children.Add(create);
         var panel = new StackPanel { Margin = new Thickness(20), Spacing = 14 };
-        if (welcome) panel.Children.Add(new TextBlock { Text = "Start a new map", FontSize = 18, FontWeight = Avalonia.Media.FontWeight.SemiBold });
+        if (welcome) panel.Children.Add(new TextBlock { Text = "Start a new map", FontSize = 18, FontWeight = FontWeight.SemiBold });
         panel.Children.Add(new TextBlock { Text = welcome ? "Choose the map size in tiles, then press Begin. You can also open an existing map." : "Map size in tiles" });
         panel.Children.Add(sizes);
         panel.Children.Add(error);

@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         FullScreenItem.IsChecked = Vm.Settings.FullScreen;
         // A setting of zero or below becomes one minute.
         int minutes = Math.Max(1, Vm.Settings.AutosaveMinutes);
-        _autosave.Interval = System.TimeSpan.FromMinutes(minutes);
+        _autosave.Interval = TimeSpan.FromMinutes(minutes);
         _autosave.Start();
 
         // Defer start-up work to the background priority so the window paints its first frame

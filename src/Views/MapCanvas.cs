@@ -24,7 +24,6 @@ using SelmeRex.Editing;
 using SelmeRex.Models;
 using SelmeRex.Rendering;
 using SelmeRex.ViewModels;
-using SelmeRex.Views;
 
 namespace SelmeRex.Views
 {
@@ -179,7 +178,7 @@ namespace SelmeRex.Views
         {
             Focusable = true;
             ClipToBounds = true;
-            RenderOptions.SetBitmapInterpolationMode(this, Avalonia.Media.Imaging.BitmapInterpolationMode.None);
+            RenderOptions.SetBitmapInterpolationMode(this, BitmapInterpolationMode.None);
             DataContextChanged += (_, _) => Attach(DataContext as MainViewModel);
             ApplyTheme();
             // Theme changes are followed only while the canvas is shown, so the singleton does not
@@ -522,7 +521,7 @@ namespace SelmeRex.Views
                     // Stored route text is parsed and expanded into per-tile steps from the NPC's
                     // position; the selected NPC's route is drawn at 0.8 opacity and the others at
                     // 0.35.
-                    DrawRoute(ctx, Editing.NpcPath.Expand(n.X, n.Y, Editing.NpcPath.Parse(n.Path)),
+                    DrawRoute(ctx, NpcPath.Expand(n.X, n.Y, NpcPath.Parse(n.Path)),
                               ts, onSel ? 0.8 : 0.35, false);
                 }
                 if (_vm.IsPathEditing && _vm.PathPoints.Count > 0)
@@ -534,8 +533,8 @@ namespace SelmeRex.Views
                     if (!_vm.PathPromptVisible && _hoverInside && map.InBounds(_hoverTile.x, _hoverTile.y))
                     {
                         var last = _vm.PathPoints[^1];
-                        var preview = Editing.NpcPath.Expand(last.X, last.Y,
-                            Editing.NpcPath.StepsBetween(last.X, last.Y, _hoverTile.x, _hoverTile.y));
+                        var preview = NpcPath.Expand(last.X, last.Y,
+                            NpcPath.StepsBetween(last.X, last.Y, _hoverTile.x, _hoverTile.y));
                         if (preview.Count > 1)
                         {
                             using (ctx.PushOpacity(0.45))
@@ -759,7 +758,7 @@ namespace SelmeRex.Views
                     if (st.dwell <= 0) continue;
                     var c = Center(st.x, st.y);
                     var txt = new FormattedText("⏱ " + st.dwell.ToString("0.##", CultureInfo.InvariantCulture) + "s",
-                        System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
+                        CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
                         Typeface.Default, Math.Clamp(ts * 0.35, 9, 13), Brushes.Black);
                     var pill = new Rect(c.X - txt.Width / 2 - 4, c.Y - ts * 0.5 - txt.Height - 4,
                                         txt.Width + 8, txt.Height + 2);
