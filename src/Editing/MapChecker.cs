@@ -192,7 +192,7 @@ public sealed class MapChecker
 
                     var missing = new List<(int, int)>();
                     bool offMap = false;
-                    var outOfBandLayers = new Dictionary<int, int>(); // part row → first layer it was found on
+                    var rowLayers = new Dictionary<int, int>(); // part row → first layer it was found on
                     // Each expected part is searched for on every graphic layer, not only the one
                     // being scanned, so a part on another layer still counts as present. The first
                     // matching layer in index order wins.
@@ -210,7 +210,7 @@ public sealed class MapChecker
                             int row = dr - obj.Row;
                             // TryAdd keeps the layer of the first part found in each row. Later
                             // parts of a row split across layers don't affect the order checks.
-                            outOfBandLayers.TryAdd(row, foundL);
+                            rowLayers.TryAdd(row, foundL);
                         }
                     }
 
@@ -234,12 +234,12 @@ public sealed class MapChecker
                                 ox, oy, obj.W, obj.H);
                         }
                     }
-                    else if (outOfBandLayers.Count >= 2)
+                    else if (rowLayers.Count >= 2)
                     {
                         // Rows are sorted top to bottom. A warning fires when a row sits on a
                         // higher layer than the row above it, and only the first such pair is
                         // reported.
-                        var byRow = outOfBandLayers.OrderBy(k => k.Key).ToList();
+                        var byRow = rowLayers.OrderBy(k => k.Key).ToList();
                         for (int i = 1; i < byRow.Count; i++)
                             if (byRow[i].Value > byRow[i - 1].Value)
                             {
@@ -249,15 +249,15 @@ public sealed class MapChecker
                                 break;
                             }
                         // Tree special case: the guide's split is L4 top / L3 middle / L2 bottom.
-                        if (isTree && outOfBandLayers.Count == 3)
+                        if (isTree && rowLayers.Count == 3)
                         {
                             (int r, int l)[] order = { (0, 3), (1, 2), (2, 1) }; // part row → expected layer
                             // The stored layers are zero-based, so the expected 3, 2, 1 are L4,
                             // L3, L2. With H == 3 and three entries, keys 0, 1 and 2 all exist, so
                             // the lookups can't throw.
-                            if (!order.Select(p => outOfBandLayers[p.r]).SequenceEqual(order.Select(p => p.l)))
+                            if (!order.Select(p => rowLayers[p.r]).SequenceEqual(order.Select(p => p.l)))
                                 Add(IssueSeverity.Warning, "Tree layers",
-                                    $"Tree (sheet {sheet}) parts are on L{outOfBandLayers[0]+1}/L{outOfBandLayers[1]+1}/L{outOfBandLayers[2]+1}; the guide uses L4 top, L3 middle, L2 bottom.",
+                                    $"Tree (sheet {sheet}) parts are on L{rowLayers[0]+1}/L{rowLayers[1]+1}/L{rowLayers[2]+1}; the guide uses L4 top, L3 middle, L2 bottom.",
                                     ox, oy, obj.W, obj.H);
                         }
                     }
@@ -306,9 +306,9 @@ public sealed class MapChecker
                 bool covered = true;
                 for (int cx = x0; cx < x && covered; cx++)
                 {
-                    bool any2 = false;
-                    for (int l = 1; l < GraphicLayerCount && !any2; l++) any2 = !TileId.IsEmpty(_map.Get(l, cx, y));
-                    covered = any2;
+                    bool anyTile = false;
+                    for (int l = 1; l < GraphicLayerCount && !anyTile; l++) anyTile = !TileId.IsEmpty(_map.Get(l, cx, y));
+                    covered = anyTile;
                 }
                 // count++ < MaxGroundGaps lists the first 40 gaps. For example, 45 gaps give 40
                 // warnings plus "… and 5 more".
@@ -343,15 +343,15 @@ public sealed class MapChecker
             if (!string.IsNullOrWhiteSpace(n.Path))
             {
                 var steps = NpcPath.Expand(n.X, n.Y, NpcPath.Parse(n.Path));
-                // The first expanded point is skipped. walked is the first later point that is
+                // The first expanded point is skipped. blockedPoint is the first later point that is
                 // blocked or off the map, and it is only read when such a point exists. Off-map
                 // points fail WalkableIgnoringNpcs, which is why the message switches to "leaves
                 // the map".
-                var walked = steps.Skip(1).FirstOrDefault(p => !WalkableIgnoringNpcs(p.X, p.Y));
+                var blockedPoint = steps.Skip(1).FirstOrDefault(p => !WalkableIgnoringNpcs(p.X, p.Y));
                 if (steps.Skip(1).Any(p => !WalkableIgnoringNpcs(p.X, p.Y)))
-                    Add(IssueSeverity.Warning, "NPC", _map.InBounds(walked.X, walked.Y)
-                        ? $"The route of NPC #{n.Id} {n.Name} crosses a blocked tile at ({walked.X}, {walked.Y})."
-                        : $"The route of NPC #{n.Id} {n.Name} leaves the map.", Math.Clamp(walked.X, 0, _map.Width - 1), Math.Clamp(walked.Y, 0, _map.Height - 1));
+                    Add(IssueSeverity.Warning, "NPC", _map.InBounds(blockedPoint.X, blockedPoint.Y)
+                        ? $"The route of NPC #{n.Id} {n.Name} crosses a blocked tile at ({blockedPoint.X}, {blockedPoint.Y})."
+                        : $"The route of NPC #{n.Id} {n.Name} leaves the map.", Math.Clamp(blockedPoint.X, 0, _map.Width - 1), Math.Clamp(blockedPoint.Y, 0, _map.Height - 1));
                 // Only the first other NPC found along the route is reported, placed at that NPC's
                 // tile.
                 var occupiedBy = steps.Skip(1).Select(p => _map.NpcAt(p.X, p.Y)).FirstOrDefault(o => o != null && o != n);

@@ -552,9 +552,9 @@ namespace SelmeRex.Views
                 ctx.DrawRectangle(new Pen(Brushes.Orange, 3), r.Inflate(2));
                 ctx.FillRectangle(new SolidColorBrush(Color.FromArgb(50, 255, 165, 0)), r);
             }
-            if (_vm.Selection is { } sel2)
+            if (_vm.Selection is { } selection)
             {
-                var r = TileRectPx(sel2.X, sel2.Y, sel2.Width, sel2.Height);
+                var r = TileRectPx(selection.X, selection.Y, selection.Width, selection.Height);
                 ctx.FillRectangle(SelectionFill, r);
                 ctx.DrawRectangle(SelectionPen, r);
             }
@@ -683,11 +683,11 @@ namespace SelmeRex.Views
 
             // Line width is an eighth of a tile, kept between 2 and 6 pixels, e.g. 4 pixels at
             // 32-pixel tiles and 2 pixels at 8-pixel tiles (which would otherwise be 1).
-            double tileW = Math.Clamp(ts / 8, 2, 6);
-            var line    = new Pen(RouteBrush, tileW, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
+            double lineWidth = Math.Clamp(ts / 8, 2, 6);
+            var line    = new Pen(RouteBrush, lineWidth, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
             // A dark stroke 2 pixels wider is drawn under the coloured line so it stands out on
             // any tile colour.
-            var lineHalo= new Pen(new SolidColorBrush(Color.FromArgb(140, 0, 0, 0)), tileW + 2,
+            var lineHalo= new Pen(new SolidColorBrush(Color.FromArgb(140, 0, 0, 0)), lineWidth + 2,
                                   lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
             // This opacity applies to everything the method draws, including dots, chevrons and
             // pills.
@@ -736,15 +736,15 @@ namespace SelmeRex.Views
             var start = Center(pts[0].x, pts[0].y);
             // The start dot is drawn even for a single-point route; the end dot and its label need
             // at least two points.
-            ctx.DrawEllipse(RouteBrush, new Pen(Brushes.Black, 1), start, tileW * 1.2, tileW * 1.2);
+            ctx.DrawEllipse(RouteBrush, new Pen(Brushes.Black, 1), start, lineWidth * 1.2, lineWidth * 1.2);
             if (pts.Count > 1)
             {
                 var end = Center(pts[^1].x, pts[^1].y);
-                ctx.DrawEllipse(RouteEndBrush, new Pen(Brushes.Black, 1), end, tileW * 1.6, tileW * 1.6);
+                ctx.DrawEllipse(RouteEndBrush, new Pen(Brushes.Black, 1), end, lineWidth * 1.6, lineWidth * 1.6);
                 // The "turns back" label appears under the end dot only while the route is being
                 // edited and tiles are at least 16 pixels.
                 if (editing && ts >= 16)
-                    DrawLabel(ctx, "turns back", new Point(end.X, end.Y + tileW * 2 + 2), 9, centered: true);
+                    DrawLabel(ctx, "turns back", new Point(end.X, end.Y + lineWidth * 2 + 2), 9, centered: true);
             }
 
             // Seconds waited on each stop.

@@ -455,8 +455,8 @@ public sealed class TestView : Control
             {
                 // Cells are taken as square, a quarter of the sheet width: the walk frame picks
                 // the column, and RowFor picks the row from the facing.
-                int frame = bmp.PixelSize.Width / 4;
-                var charSrc = new Rect(frame * walk, frame * assets.RowFor(sprite, face), frame, frame);
+                int cell = bmp.PixelSize.Width / 4;
+                var charSrc = new Rect(cell * walk, cell * assets.RowFor(sprite, face), cell, cell);
                 ctx.DrawImage(bmp, charSrc, rect);
             }
             else
